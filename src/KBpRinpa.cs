@@ -67,11 +67,15 @@ namespace KBpRinpaBD
         #region IAppServer Members
 
         /// <summary>
-        /// Retries once after reconnecting, on both a lost connection and a timeout. The retry runs
-        /// outside the try, so a second failure reaches the COM caller as a raw .NET exception.
+        /// Retries once after reconnecting on a lost connection. After a timeout that ran out the
+        /// channel's OperationTimeout it reconnects without retrying, since the server may still
+        /// apply the delta; a TimeoutException that comes sooner is a lost connection (Mono reports
+        /// a closed connection that way). The retry runs outside the try, so a second failure
+        /// reaches the COM caller as a raw .NET exception.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
+            DateTime _start = DateTime.UtcNow;
             try
             {
                 object _result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
@@ -89,9 +93,11 @@ namespace KBpRinpaBD
                 object _result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (_result == null) { return DBNull.Value; } else { return _result; }
             }
-            catch (System.TimeoutException)
+            catch (System.TimeoutException e)
             {
+                bool _timedOut = DateTime.UtcNow - _start >= ((IContextChannel)com).OperationTimeout;
                 InicializaServer();
+                if (_timedOut) { throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + Message); }
                 object _result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (_result == null) { return DBNull.Value; } else { return _result; }
             }
@@ -519,11 +525,14 @@ namespace KBpRinpaBD
         }
 
         /// <summary>
-        /// Retries once after reconnecting. pDataIN is cast again because the first cast lives in
-        /// the try scope. A failure on the retry escapes without being wrapped.
+        /// Retries once after reconnecting, but not after a timeout that ran out the channel's
+        /// OperationTimeout, since the server may still run the statement (see AS_ApplyUpdates).
+        /// pDataIN is cast again because the first cast lives in the try scope. A failure on the
+        /// retry escapes without being wrapped.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
+            DateTime _start = DateTime.UtcNow;
             try
             {
                 object[] _pDataIN = (object[])pDataIN;
@@ -546,9 +555,11 @@ namespace KBpRinpaBD
                 pDataOUT = _pDataOUT;
                 return _result;
             }
-            catch (System.TimeoutException)
+            catch (System.TimeoutException e)
             {
+                bool _timedOut = DateTime.UtcNow - _start >= ((IContextChannel)com).OperationTimeout;
                 InicializaServer();
+                if (_timedOut) { throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message); }
                 object[] _pDataIN;
                 _pDataIN = (object[])pDataIN;
                 object[] _pDataOUT;

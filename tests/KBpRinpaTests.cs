@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
+using System.Threading;
 using AppServer;
 using KBpRinpaBD;
 using Xunit;
@@ -99,6 +102,11 @@ public class KBpRinpaTests : IDisposable
 
         Assert.IsType<string>(server.AS_ApplyUpdates("EMPLEADOS", delta, -1, out errorCount, ref ownerData));
         Assert.Equal(1, errorCount);
+
+        StallServer();
+        Assert.Throws<COMException>(() => server.AS_ApplyUpdates("EMPLEADOS", delta.Replace(">3<", ">4<"), -1, out errorCount, ref ownerData));
+        Assert.Contains("Eva Ruiz", Records(out recsOut));
+        Assert.Equal(4, recsOut);
     }
 
     [Fact]
@@ -176,6 +184,25 @@ public class KBpRinpaTests : IDisposable
 
         Assert.Equal(1, server.EjecutarSQL(new object[] { "SELEC 1" }, out dataOut, out error));
         Assert.Contains("syntax error", error);
+
+        StallServer();
+        Assert.Throws<COMException>(() => server.EjecutarSQL(new object[] { "INSERT INTO EMPLEADOS (NOMBRE) VALUES ('Eva Ruiz')" }, out dataOut, out error));
+        int recsOut;
+        Assert.Contains("Eva Ruiz", Records(out recsOut));
+        Assert.Equal(3, recsOut);
+    }
+
+    /// <summary>
+    /// Holds the server's database for a moment and shortens the client's timeout, so that the
+    /// next call times out on the client while the server still completes it.
+    /// </summary>
+    private void StallServer()
+    {
+        var channel = (IContextChannel)typeof(KBpRinpa).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server);
+        channel.OperationTimeout = TimeSpan.FromMilliseconds(500);
+        var held = new ManualResetEvent(false);
+        new Thread(() => { lock (host.Db) { held.Set(); Thread.Sleep(1500); } }).Start();
+        held.WaitOne();
     }
 
     private void RestartServer()
