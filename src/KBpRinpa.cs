@@ -306,12 +306,13 @@ namespace KBpRinpaBD
         #region IKBpRinpa Members
 
         /// <summary>
-        /// Replaces the channel each time it is called. The previous channel is not closed here.
+        /// Replaces the channel each time it is called, aborting the previous one.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null) { ((IClientChannel)com).Abort(); }
             com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKBpRinpaWCF>(valueA, valueB).Channel;
         }
 
