@@ -12,7 +12,7 @@ namespace KBpRinpaBD
     public interface IKBpRinpa
     {
 
-       void Set_Appserver(string valueA, string valueB);
+       void Set_Appserver(string serverAddress, string servicePath);
 
        /// <summary>
        /// Returns the service's login result. A value of 1 is treated as failure when the login is

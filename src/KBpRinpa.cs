@@ -36,9 +36,9 @@ namespace KBpRinpaBD
         /// Endpoint arguments kept by Set_Appserver so InicializaServer can rebuild the channel
         /// with the same values.
         /// </summary>
-        private string g_valueA;
+        private string g_serverAddress;
 
-        private string g_valueB;
+        private string g_servicePath;
 
         public KBpRinpa()
         {
@@ -53,7 +53,7 @@ namespace KBpRinpaBD
 
             // A new channel is needed because the old one is left unusable after a communication
             // error or timeout.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_serverAddress, g_servicePath);
 
             // Only a result of 1 counts as a failed login here. ProgramLogin itself returns 0 on a
             // lost connection, so that case does not throw at this point.
@@ -308,12 +308,12 @@ namespace KBpRinpaBD
         /// <summary>
         /// Replaces the channel each time it is called, aborting the previous one.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string serverAddress, string servicePath)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_serverAddress = serverAddress;
+            g_servicePath = servicePath;
             if (com != null) { ((IClientChannel)com).Abort(); }
-            com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKBpRinpaWCF>(valueA, valueB).Channel;
+            com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKBpRinpaWCF>(serverAddress, servicePath).Channel;
         }
 
         /// <summary>
