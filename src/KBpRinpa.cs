@@ -5,7 +5,7 @@ using System.ServiceModel;
 namespace KBpRinpaBD
 {
     /// <summary>
-    /// COM-visible bridge that forwards each call to the remote service channel in com and turns
+    /// COM-visible bridge that forwards each call to the remote service over its channel and turns
     /// every failure into a COMException. Some methods reconnect and retry once on a lost
     /// connection; the rest report the failure without retrying.
     /// </summary>
@@ -20,7 +20,7 @@ namespace KBpRinpaBD
         /// </summary>
         private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
-        private ServiceReference.IKBpRinpaWCF com;
+        private ServiceReference.IKBpRinpaWCF channel;
 
         /// <summary>
         /// Login input kept by ProgramLogin so InicializaServer can repeat the same login after a
@@ -78,7 +78,7 @@ namespace KBpRinpaBD
             DateTime _start = DateTime.UtcNow;
             try
             {
-                object _result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                object _result = channel.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 // A null result goes back to COM as DBNull instead of an empty variant.
                 if (_result == null) { return DBNull.Value; } else { return _result; }
 
@@ -90,15 +90,15 @@ namespace KBpRinpaBD
             catch (System.ServiceModel.CommunicationException)
             {
                 InicializaServer();
-                object _result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                object _result = channel.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (_result == null) { return DBNull.Value; } else { return _result; }
             }
             catch (System.TimeoutException e)
             {
-                bool _timedOut = DateTime.UtcNow - _start >= ((IContextChannel)com).OperationTimeout;
+                bool _timedOut = DateTime.UtcNow - _start >= ((IContextChannel)channel).OperationTimeout;
                 InicializaServer();
                 if (_timedOut) { throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + Message); }
-                object _result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                object _result = channel.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (_result == null) { return DBNull.Value; } else { return _result; }
             }
             catch (Exception e)
@@ -130,7 +130,7 @@ namespace KBpRinpaBD
             }
             try
             {
-                object _result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref _p, ref OwnerData);
+                object _result = channel.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref _p, ref OwnerData);
                 // The caller gets Params back as an empty string, not the array the service
                 // returned.
                 Params = "";
@@ -143,14 +143,14 @@ namespace KBpRinpaBD
             catch (System.ServiceModel.CommunicationException)
             {
                 InicializaServer();
-                object _result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref _p, ref OwnerData);
+                object _result = channel.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref _p, ref OwnerData);
                 Params = "";
                 return _result;
             }
             catch (System.TimeoutException)
             {
                 InicializaServer();
-                object _result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref _p, ref OwnerData);
+                object _result = channel.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref _p, ref OwnerData);
                 Params = "";
                 return _result;
             }
@@ -178,7 +178,7 @@ namespace KBpRinpaBD
             }
             try
             {
-                return com.AS_DataRequest(ProviderName, _data);
+                return channel.AS_DataRequest(ProviderName, _data);
             }
             catch (System.ServiceModel.FaultException wcfe)
             {
@@ -187,7 +187,7 @@ namespace KBpRinpaBD
             catch (System.ServiceModel.CommunicationException)
             {
                 InicializaServer();
-                return com.AS_DataRequest(ProviderName, _data);
+                return channel.AS_DataRequest(ProviderName, _data);
             }
             catch (System.TimeoutException e)
             {
@@ -203,7 +203,7 @@ namespace KBpRinpaBD
         {
             try
             {
-                return com.AS_GetProviderNames();
+                return channel.AS_GetProviderNames();
             }
             catch (System.ServiceModel.FaultException wcfe)
             {
@@ -212,7 +212,7 @@ namespace KBpRinpaBD
             catch (System.ServiceModel.CommunicationException)
             {
                 InicializaServer();
-                return com.AS_GetProviderNames();
+                return channel.AS_GetProviderNames();
             }
             catch (System.TimeoutException e)
             {
@@ -228,7 +228,7 @@ namespace KBpRinpaBD
         {
             try
             {
-                return com.AS_GetParams(ProviderName, ref OwnerData);
+                return channel.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (System.ServiceModel.FaultException wcfe)
             {
@@ -237,7 +237,7 @@ namespace KBpRinpaBD
             catch (System.ServiceModel.CommunicationException)
             {
                 InicializaServer();
-                return com.AS_GetParams(ProviderName, ref OwnerData);
+                return channel.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (System.TimeoutException e)
             {
@@ -253,7 +253,7 @@ namespace KBpRinpaBD
         {
             try
             {
-                return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
+                return channel.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (System.ServiceModel.FaultException wcfe)
             {
@@ -262,7 +262,7 @@ namespace KBpRinpaBD
             catch (System.ServiceModel.CommunicationException)
             {
                 InicializaServer();
-                return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
+                return channel.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (System.TimeoutException e)
             {
@@ -281,7 +281,7 @@ namespace KBpRinpaBD
         {
             try
             {
-                com.AS_Execute(ProviderName, CommandText, ref Params, ref OwnerData);
+                channel.AS_Execute(ProviderName, CommandText, ref Params, ref OwnerData);
             }
             catch (System.ServiceModel.FaultException wcfe)
             {
@@ -312,8 +312,8 @@ namespace KBpRinpaBD
         {
             g_serverAddress = serverAddress;
             g_servicePath = servicePath;
-            if (com != null) { ((IClientChannel)com).Abort(); }
-            com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKBpRinpaWCF>(serverAddress, servicePath).Channel;
+            if (channel != null) { ((IClientChannel)channel).Abort(); }
+            channel = new KactusDiscovery.ServiceWrapper<ServiceReference.IKBpRinpaWCF>(serverAddress, servicePath).Channel;
         }
 
         /// <summary>
@@ -328,7 +328,7 @@ namespace KBpRinpaBD
                 // The input must be an object[]; any other value becomes a COMException.
                 object[] _pDataIN = (object[])p_data_in;
                 object[] _pDataOUT;
-                int _result = com.ProgramLogin(_pDataIN, out _pDataOUT, out p_txtError);
+                int _result = channel.ProgramLogin(_pDataIN, out _pDataOUT, out p_txtError);
                 p_data_out = _pDataOUT;
                 return _result;
             }
@@ -374,7 +374,7 @@ namespace KBpRinpaBD
             try
             {
                 object[] _pDataOUT;
-                int _result = com.Generic(_pDataIN, out _pDataOUT);
+                int _result = channel.Generic(_pDataIN, out _pDataOUT);
                 pDataOUT = _pDataOUT;
                 return _result;
             }
@@ -403,7 +403,7 @@ namespace KBpRinpaBD
         {
             try
             {
-                return com.BuscarFechaServidor();
+                return channel.BuscarFechaServidor();
             }
             catch (System.ServiceModel.FaultException wcfe)
             {
@@ -427,7 +427,7 @@ namespace KBpRinpaBD
         {
             try
             {
-                com.ActualizarSalidas(pStCodProg);
+                channel.ActualizarSalidas(pStCodProg);
             }
             catch (System.ServiceModel.FaultException wcfe)
             {
@@ -453,7 +453,7 @@ namespace KBpRinpaBD
             {
                 object[] _pArrPrograma = (object[])pArrPrograma;
                 object[] _pDataOUT;
-                com.BuscarPathProgramaArreglo(_pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out _pDataOUT);
+                channel.BuscarPathProgramaArreglo(_pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out _pDataOUT);
                 pDataOUT = _pDataOUT;
             }
             catch (System.ServiceModel.FaultException wcfe)
@@ -479,7 +479,7 @@ namespace KBpRinpaBD
             try
             {
                 object[] _pDataIN = (object[])pDataIN;
-                int _result = com.GenerarRMT(_pDataIN);
+                int _result = channel.GenerarRMT(_pDataIN);
                 return _result;
             }
             catch (System.ServiceModel.FaultException wcfe)
@@ -505,7 +505,7 @@ namespace KBpRinpaBD
             try
             {
                 object[] _pDataIN = (object[])pDataIN;
-                com.AsignaEmpresa( _pDataIN);
+                channel.AsignaEmpresa( _pDataIN);
             }
             catch (System.ServiceModel.FaultException wcfe)
             {
@@ -538,7 +538,7 @@ namespace KBpRinpaBD
             {
                 object[] _pDataIN = (object[])pDataIN;
                 object[] _pDataOUT;
-                int _result = com.EjecutarSQL(_pDataIN, out _pDataOUT, out pStError);
+                int _result = channel.EjecutarSQL(_pDataIN, out _pDataOUT, out pStError);
                 pDataOUT = _pDataOUT;
                 return _result;
             }
@@ -552,19 +552,19 @@ namespace KBpRinpaBD
                 object[] _pDataIN;
                 _pDataIN = (object[])pDataIN;
                 object[] _pDataOUT;
-                int _result = com.EjecutarSQL(_pDataIN, out _pDataOUT, out pStError);
+                int _result = channel.EjecutarSQL(_pDataIN, out _pDataOUT, out pStError);
                 pDataOUT = _pDataOUT;
                 return _result;
             }
             catch (System.TimeoutException e)
             {
-                bool _timedOut = DateTime.UtcNow - _start >= ((IContextChannel)com).OperationTimeout;
+                bool _timedOut = DateTime.UtcNow - _start >= ((IContextChannel)channel).OperationTimeout;
                 InicializaServer();
                 if (_timedOut) { throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message); }
                 object[] _pDataIN;
                 _pDataIN = (object[])pDataIN;
                 object[] _pDataOUT;
-                int _result = com.EjecutarSQL(_pDataIN, out _pDataOUT, out pStError);
+                int _result = channel.EjecutarSQL(_pDataIN, out _pDataOUT, out pStError);
                 pDataOUT = _pDataOUT;
                 return _result;
             }
@@ -588,15 +588,15 @@ namespace KBpRinpaBD
         /// </summary>
         public void Dispose()
         {
-            if (com != null)
+            if (channel != null)
             {
-                if (((IClientChannel)com).State == CommunicationState.Faulted)
+                if (((IClientChannel)channel).State == CommunicationState.Faulted)
                 {
-                    ((IClientChannel)com).Abort();
+                    ((IClientChannel)channel).Abort();
                 }
                 else
                 {
-                    ((IClientChannel)com).Close();
+                    ((IClientChannel)channel).Close();
                 }
             }
         }

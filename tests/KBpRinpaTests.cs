@@ -198,7 +198,7 @@ public class KBpRinpaTests : IDisposable
     /// </summary>
     private void StallServer()
     {
-        var channel = (IContextChannel)typeof(KBpRinpa).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server);
+        var channel = (IContextChannel)typeof(KBpRinpa).GetField("channel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server);
         channel.OperationTimeout = TimeSpan.FromMilliseconds(500);
         var held = new ManualResetEvent(false);
         new Thread(() => { lock (host.Db) { held.Set(); Thread.Sleep(1500); } }).Start();
