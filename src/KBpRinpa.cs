@@ -338,13 +338,13 @@ namespace KBpRinpaBD
             }
             catch (System.ServiceModel.CommunicationException e)
             {
-                p_data_out = (object)0;
+                p_data_out = 0;
                 p_txtError = e.Message;
                 return 0;
             }
             catch (System.TimeoutException e)
             {
-                p_data_out = (object)0;
+                p_data_out = 0;
                 p_txtError = e.Message;
                 return 0;
             }
@@ -479,8 +479,7 @@ namespace KBpRinpaBD
             try
             {
                 object[] _pDataIN = (object[])pDataIN;
-                int _result = channel.GenerarRMT(_pDataIN);
-                return _result;
+                return channel.GenerarRMT(_pDataIN);
             }
             catch (System.ServiceModel.FaultException wcfe)
             {
@@ -549,8 +548,7 @@ namespace KBpRinpaBD
             catch (System.ServiceModel.CommunicationException)
             {
                 InicializaServer();
-                object[] _pDataIN;
-                _pDataIN = (object[])pDataIN;
+                object[] _pDataIN = (object[])pDataIN;
                 object[] _pDataOUT;
                 int _result = channel.EjecutarSQL(_pDataIN, out _pDataOUT, out pStError);
                 pDataOUT = _pDataOUT;
@@ -561,8 +559,7 @@ namespace KBpRinpaBD
                 bool _timedOut = DateTime.UtcNow - _start >= ((IContextChannel)channel).OperationTimeout;
                 InicializaServer();
                 if (_timedOut) { throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message); }
-                object[] _pDataIN;
-                _pDataIN = (object[])pDataIN;
+                object[] _pDataIN = (object[])pDataIN;
                 object[] _pDataOUT;
                 int _result = channel.EjecutarSQL(_pDataIN, out _pDataOUT, out pStError);
                 pDataOUT = _pDataOUT;
