@@ -119,8 +119,7 @@ namespace KBpRinpaBD
             if (CommandText == null) { CommandText = ""; }
             if (Params is System.DBNull) { Params = ""; }
             object[] _p;
-            // The DBNull test can never fail here, because DBNull was already replaced above.
-            if (Params is object[] && !(Params is System.DBNull))
+            if (Params is object[])
             {
                 _p = (object[])Params;
             }
